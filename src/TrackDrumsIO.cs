@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
-using Player;
+using static Player;
 
 /// <summary>
 /// Reads/writes &lt;songFolder&gt;/drums/trackDrums.json.

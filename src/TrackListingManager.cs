@@ -320,10 +320,10 @@ public class TrackListingManager : MonoBehaviour
         // is not guaranteed.
         string[] txtFiles = Directory.Exists(trackFolderPath) ? Directory.GetFiles(trackFolderPath, "*.txt") : new string[0];
         lyricsEditor.trackName.text = $"Edit lyrics for: {trackName.text}";
+        lyricsEditor.editSongListButton = this;
         if (Directory.Exists(trackFolderPath) && txtFiles.Length > 0)
         {
             string filePath = txtFiles[0];
-            lyricsEditor.editSongListButton = this;
 
             Debug.Log("Our folder is: " + trackFolderPath);
 
