@@ -48,18 +48,16 @@ public class FileSystemManager : MonoBehaviour
         if (accountType != "free")
         {
             string expiryDateStr = DateTimeOffset.FromUnixTimeSeconds(expiry).UtcDateTime.ToString("dddd, MMMM dd, yyyy HH:mm");
-            if (accountDisplay != null)
-                accountDisplay.text =
-                    $"SUBSCRIPTION\n" +
-                    $"<color=yellow>\uF8D9 {accountType}</color> \n" +
-                    $"<color=green>\uF017 {expiryDateStr}</color>";
+            accountDisplay.text =
+                $"SUBSCRIPTION\n" +
+                $"<color=yellow>\uF8D9 {accountType}</color> \n" +
+                $"<color=green>\uF017 {expiryDateStr}</color>";
 
             if (DailyGate.Instance != null) DailyGate.Instance.SetAccountIsFree(false);
         }
         else
         {
-            if (accountDisplay != null)
-                accountDisplay.text = "<color=red>FREE ACCOUNT 1 hour daily</color>";
+            accountDisplay.text = "<color=red>FREE ACCOUNT 1 hour daily</color>";
 
             if (DailyGate.Instance != null) DailyGate.Instance.SetAccountIsFree(true);
         }
@@ -164,6 +162,10 @@ public class FileSystemManager : MonoBehaviour
     private string AccountTypeFromCode(UserSettings settings, out long expiry)
     {
         expiry = 0;
+        // The signature is checked over the stored base64 before anything is decrypted.
+        if (!VerifyServerSignature(settings.accountCode, settings.accountSig))
+            return "free";
+
         string decrypted = Decrypt(settings.accountCode);
         if (string.IsNullOrEmpty(decrypted))
             return "free";
@@ -178,9 +180,6 @@ public class FileSystemManager : MonoBehaviour
             return "free";
 
         if (!long.TryParse(parts[2], out expiry) || expiry <= DateTimeOffset.UtcNow.ToUnixTimeSeconds())
-            return "free";
-
-        if (!VerifyServerSignature(settings.accountCode, settings.accountSig))
             return "free";
 
         return parts[3];
