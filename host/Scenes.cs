@@ -1,8 +1,9 @@
 // The scenes and prefabs of the host, the stand-in for Unity's player: what Unity's scene files would
 // hold (DESIGN.md, "Scenes and fields"). A builder makes a scene's objects and the structure the code
 // walks by name; Fill then gives each inspector field still unassigned the editor's default: the
-// scene's component of a script type, else a child named after the field made like Unity's "UI > ..."
-// item (a child already named so is used), blank placeholder assets, empty arrays and lists.
+// scene's component of a script type, a field "xPrefab" the prefab "x", else a child named after the field
+// made like Unity's "UI > ..." item (a child already named so is used), blank placeholder assets, empty
+// arrays and lists.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,6 +23,7 @@ public static class Scenes
     {
         Prefab("playerTrack", r => { r.AddComponent<Image>(); r.AddComponent<Button>(); Text(r.transform, "Text (TMP)", "Button"); });
         Prefab("DrumPattern", r => r.AddComponent<Image>(), typeof(DrumPatternUI));
+        Prefab("listItem", r => { r.AddComponent<Image>(); r.AddComponent<Button>(); Text(r.transform, "Text (TMP)", "Button"); });
         Prefab("trackRow", r => Text(r.transform, "trackName", ""), typeof(TrackListingManager), typeof(PlayListTrack), typeof(AddRemoveTrack));
         Prefab("playlistRow", r => Text(r.transform, "playlistNameTxt", ""), typeof(PlayListItem));
         Prefab("BandPlayer", null, typeof(BandClient));
@@ -41,7 +43,7 @@ public static class Scenes
             pm.trackPrefab = (GameObject)Engine.Prefabs["trackRow"];
             pm.playlistPrefab = (GameObject)Engine.Prefabs["playlistRow"];
             var ed = Get<LyricsEditor>();
-            Get<MyWysiwyg>().inputField = Get<LyricsFinder>().actualLyricsField = ed.lyricsInputField;
+            Get<MyWysiwyg>(false).inputField = Get<LyricsFinder>(false).actualLyricsField = ed.lyricsInputField;
             ed.gameObject.SetActive(false);
             Get<PresentIist>().gameObject.SetActive(false);
         });
@@ -87,6 +89,7 @@ public static class Scenes
             var lane = (ScrollRect)Ui(typeof(ScrollRect), "timelineScroll", ss.transform);
             lane.content.name = "ThisSongsBeats";
             ss.songLaneRoot = lane.content;
+            Obj("colourPicker", ss.transform).SetActive(false);
             var lem = Get<LyricsEditorModule>(false);
             var panel = Obj("lyricsPanel", lem.transform);
             panel.AddComponent<Image>();
@@ -116,10 +119,15 @@ public static class Scenes
         });
     }
 
-    /// <summary>The lyrics pane: the text scrolls inside the scroll view, read by the scene's ScrollWithTimeStamps.</summary>
+    /// <summary>The lyrics pane: the text scrolls inside a 400-high view, the content as tall as the text
+    /// (size fitters from the text up, no placeholder), read by the scene's ScrollWithTimeStamps.</summary>
     static void Lyrics(TMP_InputField field, ScrollRect scroll)
     {
         field.transform.SetParent(scroll.content, false);
+        ((RectTransform)scroll.transform).sizeDelta = scroll.viewport.sizeDelta = new Vector2(1000, 400);
+        field.transform.Find("Text Area/Placeholder")?.gameObject.SetActive(false);
+        for (var t = field.textComponent.transform; t != scroll.viewport; t = t.parent)
+            t.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
         var sc = Get<ScrollWithTimeStamps>(false);
         sc.lyricsText = field.textComponent;
         sc.scrollRect = scroll;
@@ -240,6 +248,7 @@ public static class Scenes
             return t.IsClass && !t.IsAbstract && t.IsDefined(typeof(SerializableAttribute), false) && t.GetConstructor(Type.EmptyTypes) != null
                 ? Activator.CreateInstance(t) : null;
         var own = c.GetComponentsInChildren<Transform>(true).FirstOrDefault(x => x.name == name && x != c.transform);
+        if (t == typeof(GameObject) && own == null && name.EndsWith("Prefab") && Engine.Prefabs.TryGetValue(name.Substring(0, name.Length - 6), out var pf)) return pf;
         if (t == typeof(GameObject)) return (own ?? Obj(name, c.transform).transform).gameObject;
         if (own != null && own.GetComponent(t) != null) return own.GetComponent(t);
         if (!typeof(Transform).IsAssignableFrom(t) && c.GetComponent(t) != null) return c.GetComponent(t);
