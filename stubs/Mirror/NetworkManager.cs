@@ -1,6 +1,6 @@
 // Stands in for Mirror's NetworkManager: the scene's network manager (one, kept across scenes) that
-// starts and stops the host and the client on TCP port 7777 of networkAddress and pumps the network
-// every frame.
+// starts and stops the host and the client on TCP port 7777 (or MIRROR_PORT) of networkAddress and
+// pumps the network every frame.
 using UnityEngine;
 
 namespace Mirror
@@ -9,8 +9,11 @@ namespace Mirror
     {
         public static NetworkManager singleton { get; private set; }
 
-        /// <summary>The TCP port of the host and client (Mirror's transport default). Tests may pick a free one.</summary>
-        public static int Port = 7777;
+        /// <summary>
+        /// The TCP port of the host and client: Mirror's transport default, or MIRROR_PORT from the environment
+        /// (so a second host process can use the port a test picked). Tests may set another after Engine.Reset.
+        /// </summary>
+        public static int Port = DefaultPort();
 
         public string networkAddress = "localhost";
         public GameObject playerPrefab;
@@ -99,7 +102,12 @@ namespace Mirror
             NetworkClient.Reset();
             NetworkServer.Stop(false);
             singleton = null;
-            Port = 7777;
+            Port = DefaultPort();
+        }
+
+        static int DefaultPort()
+        {
+            return int.TryParse(System.Environment.GetEnvironmentVariable("MIRROR_PORT"), out int port) ? port : 7777;
         }
     }
 }
