@@ -240,11 +240,8 @@ public class TrackListingManager : MonoBehaviour
         // Trimmed here because typing-time filtering does not trim, e.g. " Demo " is saved as
         // "Demo".
         string sanitizedName = Regex.Replace(inputField.text.Trim(), @"[^a-zA-Z0-9 _-]", "");
-        if (oldName != sanitizedName)
-        {
-            RenameDirectoryAndUpdateJson(oldName, sanitizedName);
+        if (oldName != sanitizedName && RenameDirectoryAndUpdateJson(oldName, sanitizedName))
             trackName.text = sanitizedName;
-        }
 
         editButton.gameObject.SetActive(true);
         saveButton.gameObject.SetActive(false);
@@ -266,7 +263,7 @@ public class TrackListingManager : MonoBehaviour
         trackName.gameObject.SetActive(true);
     }
 
-    private void RenameDirectoryAndUpdateJson(string oldTrackName, string newTrackName)
+    private bool RenameDirectoryAndUpdateJson(string oldTrackName, string newTrackName)
     {
         string basePath = Application.persistentDataPath;
         string oldPath = Path.Combine(basePath, oldTrackName);
@@ -279,7 +276,9 @@ public class TrackListingManager : MonoBehaviour
         {
             Directory.Move(oldPath, newPath);
             UpdateTrackNameInJson(oldTrackName, newTrackName);
+            return true;
         }
+        return false;
     }
 
     private void UpdateTrackNameInJson(string oldName, string newName)
