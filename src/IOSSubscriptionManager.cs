@@ -176,7 +176,7 @@ public class IOSSubscriptionManager : MonoBehaviour, IStoreListener
             long unixTimestamp = new DateTimeOffset(expiryDate).ToUnixTimeSeconds(); // Convert to UTC Unix timestamp
 
             string subscriptionType = GetSubscriptionType(args.purchasedProduct.definition.id);
-            string extendedDetails = $"{fileSystemManager.hwid}|{unixTimestamp}|{subscriptionType}";
+            string extendedDetails = $"{fileSystemManager.hwid}|dummyCode|{unixTimestamp}|{subscriptionType}";
             string encryptedAccount = fileSystemManager.Encrypt(extendedDetails);
             fileSystemManager.AccountUpdate(encryptedAccount);
 
