@@ -191,6 +191,7 @@ namespace UnityEngine
 
     public partial class MonoBehaviour : Behaviour
     {
+        internal bool hasUpdate, hasLateUpdate;
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
         internal readonly List<(string method, float at)> invokes = new List<(string, float)>();
 

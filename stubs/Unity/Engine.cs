@@ -105,13 +105,13 @@ namespace UnityEngine
                     mb.started = true;
                     if (Call(mb, "Start") is IEnumerator e) mb.StartCoroutine(e);
                 }
-            foreach (var mb in snap) if (mb.started && mb.isActiveAndEnabled) Call(mb, "Update");
+            foreach (var mb in snap) if (mb.started && mb.hasUpdate && mb.isActiveAndEnabled) Call(mb, "Update");
             foreach (var mb in live.ToArray())
             {
                 foreach (var co in mb.coroutines.ToArray()) if (co.Ready(false)) co.Advance();
                 if (mb.invokes.Count > 0 && !mb.destroyed) mb.RunInvokes();
             }
-            foreach (var mb in snap) if (mb.started && mb.isActiveAndEnabled) Call(mb, "LateUpdate");
+            foreach (var mb in snap) if (mb.started && mb.hasLateUpdate && mb.isActiveAndEnabled) Call(mb, "LateUpdate");
             foreach (var d in doomed.Where(d => d.at <= Time.timeAsDouble).ToList())
             {
                 doomed.Remove(d);
@@ -185,7 +185,13 @@ namespace UnityEngine
             if (!c.awoken)
             {
                 c.awoken = true;
-                if (c is MonoBehaviour mb) live.Add(mb);
+                if (c is MonoBehaviour mb)
+                {
+                    // As in Unity, only scripts that have Update/LateUpdate are called each frame (most UI has neither).
+                    mb.hasUpdate = Method(mb.GetType(), "Update", 0) != null;
+                    mb.hasLateUpdate = Method(mb.GetType(), "LateUpdate", 0) != null;
+                    live.Add(mb);
+                }
                 Call(c, "Awake");
             }
             if (c is Behaviour b && b.enabled && !c.notifiedEnabled && !c.destroyed && c.gameObject.activeInHierarchy)
@@ -243,16 +249,21 @@ namespace UnityEngine
         }
 
         // ---- messages ----
-        internal static object Call(Component target, string name, params object[] args)
+        static MethodInfo Method(Type type, string name, int argCount)
         {
-            Type type = target.GetType();
             if (!methods.TryGetValue((type, name), out var m))
             {
                 for (Type t = type; t != null && m == null; t = t.BaseType)
                     m = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                        .FirstOrDefault(mi => mi.Name == name && mi.GetParameters().Length == args.Length);
+                        .FirstOrDefault(mi => mi.Name == name && mi.GetParameters().Length == argCount);
                 methods[(type, name)] = m;
             }
+            return m;
+        }
+
+        internal static object Call(Component target, string name, params object[] args)
+        {
+            MethodInfo m = Method(target.GetType(), name, args.Length);
             if (m == null || target.destroyed) return null;
             object result = null;
             Guard(() => result = m.Invoke(target, args));

@@ -1,7 +1,9 @@
 // Stand-in for UnityEngine.PlayerPrefs: keys kept in playerprefs.json in Engine.DataPath, loaded
-// on first use and written on every set, so the next run sees them.
+// on first use and written on every set, so the next run sees them (rewritten in place: truncating to
+// zero first makes ext4 flush the file on close, which took milliseconds a set).
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -41,7 +43,12 @@ namespace UnityEngine
         {
             Values[key] = value;
             Directory.CreateDirectory(Engine.DataPath);
-            File.WriteAllText(FilePath, JsonConvert.SerializeObject(values, Formatting.Indented));
+            byte[] bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(values, Formatting.Indented));
+            using (var file = new FileStream(FilePath, FileMode.OpenOrCreate))
+            {
+                file.Write(bytes, 0, bytes.Length);
+                file.SetLength(bytes.Length);
+            }
         }
 
         static T Get<T>(string key, T defaultValue) => Values.TryGetValue(key, out object v) && v is T t ? t : defaultValue;
