@@ -17,7 +17,7 @@ public class AccountServiceTests
     // The web-service stand-in as a process on a free loopback port; the host's redirect points at it.
     sealed class Server : IDisposable
     {
-        public readonly int Port = FreePort();
+        public readonly int Port = HostRun.FreePort();
         public readonly string TelemetryFile = Path.Combine(Path.GetTempPath(), "telemetry-" + Guid.NewGuid().ToString("N") + ".jsonl");
         public readonly List<string> Lines = new List<string>();
         readonly Process process;
@@ -43,15 +43,6 @@ public class AccountServiceTests
                 Thread.Sleep(50);
             }
             return false;
-        }
-
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         static void Redirect(int port) => Environment.SetEnvironmentVariable("UNITY_URL_REDIRECT",

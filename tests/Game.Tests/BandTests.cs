@@ -18,15 +18,6 @@ public class BandTests
     const string TypeIp = "type SelectBandMode/bandMemberPanel/ipAddressInput 127.0.0.1";
     const string Connect = "click SelectBandMode/bandMemberPanel/connectButton";
 
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     /// <summary>Runs this process's frames at about the wall clock's pace until done holds (at most 20 s).</summary>
     static void Until(Func<bool> done)
     {
@@ -86,7 +77,7 @@ public class BandTests
     [Fact]
     public void HostingShowsTheAddressAndStoppingBringsTheButtonsBack()
     {
-        using var run = Run(FreePort());
+        using var run = Run(HostRun.FreePort());
         run.Do("click SelectBandMode/hostBandButton");
         var mode = run.Find<SelectBandMode>();
         Assert.Equal("Band Host Running", mode.statusText.text);
@@ -102,7 +93,7 @@ public class BandTests
     [Fact]
     public void ReenteringBandModeWhileHostingShowsTheHostingPanel()
     {
-        using var run = Run(FreePort());
+        using var run = Run(HostRun.FreePort());
         run.Do("click SelectBandMode/hostBandButton", "load settings", "load BandMode");
         var mode = run.Find<SelectBandMode>();
         Assert.True(mode.hostingPanel.activeSelf);
@@ -113,7 +104,7 @@ public class BandTests
     [Fact]
     public void JoinNeedsAnAddressFailsWithNoHostAndCancelClearsThePanel()
     {
-        using var run = Run(FreePort());
+        using var run = Run(HostRun.FreePort());
         var mode = run.Find<SelectBandMode>();
         run.Do(Join, Connect);
         Assert.Equal("Enter the host IP address.", mode.statusText.text);
@@ -132,7 +123,7 @@ public class BandTests
     [Fact]
     public void JoiningAHostShowsTheSessionsSong()
     {
-        int port = FreePort();
+        int port = HostRun.FreePort();
         using var run = Run(port);
         using var host = new Peer(port);
         host.Do("load BandMode", "click SelectBandMode/hostBandButton",
@@ -154,7 +145,7 @@ public class BandTests
     [Fact]
     public void MembersFollowTheHostsSongAndLeaveWhenItStops()
     {
-        int port = FreePort();
+        int port = HostRun.FreePort();
         using var run = Run(port);
         using var host = new Peer(port);
         host.Do("load BandMode", "click SelectBandMode/hostBandButton");
@@ -177,7 +168,7 @@ public class BandTests
     [Fact]
     public void BandMessagesReachTheHostAndEveryMember()
     {
-        int port = FreePort();
+        int port = HostRun.FreePort();
         using var run = Run(port);
         run.Do("click SelectBandMode/hostBandButton", "add BandTestUI");
         using var member = new Peer(port);
@@ -196,7 +187,7 @@ public class BandTests
     [Fact]
     public void SetupScreensStartStopConnectAndGoBack()
     {
-        int port = FreePort();
+        int port = HostRun.FreePort();
         using var run = Run(port);
         run.Do("add BandMessageUI", "click BandMessageUI/sendButton", "add BandHostSetup", "click BandHostSetup/startHostButton");
         Assert.Equal("BandSession not found", run.Find<BandMessageUI>().messageOutput.text);

@@ -36,6 +36,15 @@ public sealed class HostRun : IDisposable
         lock (Lines) return Lines.Skip(from).ToList();
     }
 
+    public static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
     public string Scene => SceneManager.GetActiveScene().name;
     public string File(params string[] parts) => Path.Combine(new[] { Data }.Concat(parts).ToArray());
     public T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>(true);
