@@ -226,7 +226,7 @@ public static class Scenes
         for (Type t = c.GetType(); t != null && t.Assembly == Game; t = t.BaseType)
             foreach (var f in t.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly))
             {
-                if (f.IsInitOnly || f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField)))) continue;
+                if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)) || !(f.IsPublic || f.IsDefined(typeof(SerializeField)))) continue;
                 object v = f.GetValue(c);
                 if (v == null || (v is UnityEngine.Object o && !o)) { v = Default(c, f.FieldType, f.Name); if (v != null) f.SetValue(c, v); }
             }

@@ -344,7 +344,7 @@ namespace UnityEngine
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.IsInitOnly && !engineType) continue;
-                    bool serialized = engineType || (!f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField))));
+                    bool serialized = engineType || (!f.IsDefined(typeof(NonSerializedAttribute)) && (f.IsPublic || f.IsDefined(typeof(SerializeField))));
                     if (serialized) f.SetValue(dst, CopyValue(f.GetValue(src), map, depth));
                 }
             }
