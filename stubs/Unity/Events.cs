@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Events (UnityEvent, UnityEvent<T0>, UnityAction): runtime listeners only.
+// Stand-in for UnityEngine.Events (UnityEvent, UnityEvent<T0>, UnityAction): runtime listeners, and the
+// persistent ones a scene file sets (host/Scenes.cs), which run first and which RemoveAllListeners leaves.
 using System.Collections.Generic;
 
 namespace UnityEngine.Events
@@ -8,14 +9,18 @@ namespace UnityEngine.Events
 
     public class UnityEvent
     {
+        readonly List<UnityAction> persistent = new List<UnityAction>();
         readonly List<UnityAction> calls = new List<UnityAction>();
 
+        public void AddPersistentListener(UnityAction call) { persistent.Add(call); }
         public void AddListener(UnityAction call) { calls.Add(call); }
         public void RemoveListener(UnityAction call) { calls.Remove(call); }
         public void RemoveAllListeners() { calls.Clear(); }
 
         public void Invoke()
         {
+            foreach (var call in persistent.ToArray())
+                call();
             foreach (var call in calls.ToArray())
                 call();
         }
@@ -23,14 +28,18 @@ namespace UnityEngine.Events
 
     public class UnityEvent<T0>
     {
+        readonly List<UnityAction<T0>> persistent = new List<UnityAction<T0>>();
         readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
 
+        public void AddPersistentListener(UnityAction<T0> call) { persistent.Add(call); }
         public void AddListener(UnityAction<T0> call) { calls.Add(call); }
         public void RemoveListener(UnityAction<T0> call) { calls.Remove(call); }
         public void RemoveAllListeners() { calls.Clear(); }
 
         public void Invoke(T0 arg0)
         {
+            foreach (var call in persistent.ToArray())
+                call(arg0);
             foreach (var call in calls.ToArray())
                 call(arg0);
         }
