@@ -1,15 +1,16 @@
 // The scenes and prefabs of the host, the stand-in for Unity's player: what Unity's scene files would
 // hold (DESIGN.md, "Scenes and fields"). A builder makes a scene's objects and the structure the code
-// walks by name; Fill then gives each inspector field still unassigned the editor's default: the
-// scene's component of a script type, a field "xPrefab" the prefab "x", else a child named after the field
-// made like Unity's "UI > ..." item (a child already named so is used), blank placeholder assets, empty
-// arrays and lists.
+// walks by name, and wires as persistent listeners the handlers the code relies on; Fill then gives
+// each inspector field still unassigned the editor's default: the scene's component of a script type, a
+// field "xPrefab" the prefab "x", else a child named after the field made like Unity's "UI > ..." item
+// (a child already named so is used), blank placeholder assets, empty arrays and lists.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
 
 public static class Scenes
@@ -35,7 +36,10 @@ public static class Scenes
         {
             Panel(Get<AccountSettings>(false).transform, "loginPanel",
                 "emailInput:TMP_InputField passwordInput:TMP_InputField signInButton:Button cancelButton:Button newAccountButton:Button message:TextMeshProUGUI");
-            Range(Get<SettingsLoader>().fontSizeSlider, 10, 100, 30);
+            var sl = Get<SettingsLoader>();
+            Range(sl.fontSizeSlider, 10, 100, 30);
+            SettingsControls(sl.fontDropdown, sl.fontSizeSlider, sl.colorDropdown, sl.introCounterInput,
+                sl.UpdateFont, sl.UpdateFontTextSize, sl.ChangeBackgroundColour, () => { });
         });
         Scene("tracks", "FileSystemManager PlaylistManager AudioExporter AudioImporter LyricsEditor,MyWysiwyg LyricsFinder PresentIist", () =>
         {
@@ -55,6 +59,8 @@ public static class Scenes
             Obj("beatBarImage", p).AddComponent<Image>();
             var player = Get<Player>();
             Range(player.fontSizeSlider, 10, 100, 30);
+            SettingsControls(player.fontDropdown, player.fontSizeSlider, player.colorDropdown, player.introCounterInput,
+                player.UpdateFont, player.UpdateFontTextSize, player.ChangeBackgroundColour, player.RedoSettings);
             player.lyricsDisplay.gameObject.AddComponent<CanvasGroup>();
             Lyrics(player.lyricsDisplay, player.lyricsScrollRect);
             var dtp = Get<DrumTimelinePlayer>();
@@ -131,6 +137,18 @@ public static class Scenes
         var sc = Get<ScrollWithTimeStamps>(false);
         sc.lyricsText = field.textComponent;
         sc.scrollRect = scroll;
+    }
+
+    /// <summary>The settings controls' editor-wired handlers: each previews, saves through the scene's
+    /// FileSystemManager, then runs `after` (the player applies what was saved); the intro counter on end edit.</summary>
+    static void SettingsControls(TMP_Dropdown font, Slider size, TMP_Dropdown colour, TMP_InputField intro,
+        UnityAction previewFont, UnityAction previewSize, UnityAction previewColour, UnityAction after)
+    {
+        var fsm = Get<FileSystemManager>(false);
+        font.onValueChanged.AddPersistentListener(i => { previewFont(); fsm.UpdateLyricsFont(i); after(); });
+        size.onValueChanged.AddPersistentListener(v => { previewSize(); fsm.UpdateFontSize(v); after(); });
+        colour.onValueChanged.AddPersistentListener(i => { previewColour(); fsm.UpdatePlayerColours(i); after(); });
+        intro.onEndEdit.AddPersistentListener(t => { fsm.UpdateIntroCounter(t); after(); });
     }
 
     /// <summary>An inactive panel holding the UI items named "field:Type" that its component's fields get.</summary>

@@ -130,6 +130,19 @@ public class FileSystemManager : MonoBehaviour
     }
 
     /// <summary>
+    /// An intro counter input's end-edit text: a whole number is stored, anything else leaves the
+    /// stored value.
+    /// </summary>
+    public void UpdateIntroCounter(string count)
+    {
+        int introCounter;
+        if (!int.TryParse(count, out introCounter)) return;
+        UserSettings settings = LoadSettings();
+        settings.IntroCounter = introCounter;
+        SaveSettings(settings);
+    }
+
+    /// <summary>
     /// Stores the encrypted account blob and the server's signature over it as received; the
     /// account type is then worked out again from what was stored.
     /// </summary>

@@ -26,17 +26,44 @@ public class SettingsTests
     }
 
     [Fact]
-    public void PreviewFollowsFontSizeAndTheme()
+    public void ControlsPreviewSaveAndComeBackOnANewStart()
+    {
+        string data;
+        using (var run = new HostRun())
+        {
+            data = run.Data;
+            run.Do("choose SettingsLoader/fontDropdown 1", "slide SettingsLoader/fontSizeSlider 55",
+                "choose SettingsLoader/colorDropdown 1", "type SettingsLoader/introCounterInput 3");
+            var loader = run.Find<SettingsLoader>();
+            Assert.Same(run.Find<FileSystemManager>().fonts[1], loader.fontSizeTxt.font);
+            Assert.Equal(55f, loader.fontSizeTxt.fontSize);
+            Assert.Equal(Color.white, loader.fontBackgroundColour.color);
+            Assert.Equal(Color.black, loader.fontSizeTxt.color);
+            run.Do("type SettingsLoader/introCounterInput ");  // an empty field keeps the stored value
+            var s = run.Find<FileSystemManager>().LoadSettings();
+            Assert.Equal((1, 55f, 1, 3), (s.FontIndex, s.FontSize, s.Theme, s.IntroCounter));
+        }
+        using (var again = new HostRun(data))
+        {
+            var loader = again.Find<SettingsLoader>();
+            Assert.Same(again.Find<FileSystemManager>().fonts[1], loader.fontSizeTxt.font);
+            Assert.Equal((55f, Color.white, "3"), (loader.fontSizeTxt.fontSize, loader.fontBackgroundColour.color, loader.introCounterInput.text));
+        }
+    }
+
+    [Fact]
+    public void PlayerPanelControlsSaveAndTheLyricsFollow()
     {
         using var run = new HostRun();
-        run.Do("choose SettingsLoader/fontDropdown 1", "call SettingsLoader.UpdateFont",
-            "slide SettingsLoader/fontSizeSlider 55", "call SettingsLoader.UpdateFontTextSize",
-            "choose SettingsLoader/colorDropdown 1", "call SettingsLoader.ChangeBackgroundColour");
-        var loader = run.Find<SettingsLoader>();
-        Assert.Same(run.Find<FileSystemManager>().fonts[1], loader.fontSizeTxt.font);
-        Assert.Equal(55f, loader.fontSizeTxt.fontSize);
-        Assert.Equal(Color.white, loader.fontBackgroundColour.color);
-        Assert.Equal(Color.black, loader.fontSizeTxt.color);
+        run.Do("load player", "choose Player/fontDropdown 1", "slide Player/fontSizeSlider 44",
+            "choose Player/colorDropdown 1", "type Player/introCounterInput 3");
+        var p = run.Find<Player>();
+        var s = run.Find<FileSystemManager>().LoadSettings();
+        Assert.Equal((1, 44f, 1, 3), (s.FontIndex, s.FontSize, s.Theme, s.IntroCounter));
+        Assert.Same(run.Find<FileSystemManager>().fonts[1], p.lyricsDisplay.textComponent.font);
+        Assert.Equal((44f, Color.black), (p.lyricsDisplay.textComponent.fontSize, p.lyricsDisplay.textComponent.color));
+        Assert.Equal((Color.white, Color.white), (p.lyricsScrollRect.GetComponent<UnityEngine.UI.Image>().color, p.fontBackgroundColour.color));
+        Assert.Equal("3", p.autoPlayCounter.GetComponent<TextMeshProUGUI>().text);  // the countdown's start
     }
 
     [Fact]
