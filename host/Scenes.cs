@@ -61,6 +61,8 @@ public static class Scenes
             Range(player.fontSizeSlider, 10, 100, 30);
             SettingsControls(player.fontDropdown, player.fontSizeSlider, player.colorDropdown, player.introCounterInput,
                 player.UpdateFont, player.UpdateFontTextSize, player.ChangeBackgroundColour, player.RedoSettings);
+            player.progressSlider.onValueChanged.AddPersistentListener(_ => player.SongSLiderTime());
+            player.highlightLyricsToggle.SetIsOnWithoutNotify(true);  // as Unity's "UI > Toggle" starts, and autoScroll's default
             player.lyricsDisplay.gameObject.AddComponent<CanvasGroup>();
             Lyrics(player.lyricsDisplay, player.lyricsScrollRect);
             var dtp = Get<DrumTimelinePlayer>();

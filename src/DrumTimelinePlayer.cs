@@ -98,8 +98,10 @@ public class DrumTimelinePlayer : MonoBehaviour
     }
 
     /// <summary>
-    /// Length of the loaded drum track in whole seconds, computed as StepSequencer.GetDuration
-    /// does: bars × (60 / bpm) rounded up, 300 when there is nothing to play, capped at 900.
+    /// Length of the silent clip for the loaded drum track in whole seconds: bars × (60 / bpm)
+    /// rounded up, as StepSequencer.GetDuration counts, plus the second before its clip's end at
+    /// which UpdateProgressBar ends a track, so the end comes after the last step; 300 when there
+    /// is nothing to play, capped at 900.
     /// </summary>
     public int GetDuration()
     {
@@ -110,7 +112,7 @@ public class DrumTimelinePlayer : MonoBehaviour
         if (totalBars <= 0) return 300;
 
         float secondsPerBar = 60f / bpm;
-        int totalSeconds = Mathf.CeilToInt(totalBars * secondsPerBar);
+        int totalSeconds = Mathf.CeilToInt(totalBars * secondsPerBar) + 1;
         int capped = Mathf.Clamp(totalSeconds, 1, 3600);
         return Mathf.Clamp(capped, 1, 900);
     }
@@ -200,7 +202,7 @@ public class DrumTimelinePlayer : MonoBehaviour
         {
             isPlaying = false;
             if (player == null) player = FindObjectOfType<Player>();
-            if (player != null) player.StopFromDrums();
+            if (player != null && !player.hasAudio) player.StopFromDrums();
         }
     }
 

@@ -244,6 +244,7 @@ public class Player : MonoBehaviour
         {
             autoPlayButton.SetIsOnWithoutNotify(true);
         }
+        highlightLyricsToggle.isOn = settings.autoScroll;
 
         lyricsDisplay.textComponent.font = fileSystemManager.fonts[settings.FontIndex];
         lyricsDisplay.textComponent.fontSize = settings.FontSize;
@@ -301,8 +302,8 @@ public class Player : MonoBehaviour
         // by up to one second.
         drumTimelinePlayer.SeekToSeconds(Mathf.FloorToInt(t));
 
-        // All slider change listeners are removed after a drop, including any set in the
-        // Inspector.
+        // The slider change listeners added from code are removed after a drop; the one set in
+        // the Inspector stays.
         progressSlider.onValueChanged.RemoveAllListeners();
     }
 
@@ -1548,6 +1549,7 @@ if (DailyGate.Instance != null && DailyGate.Instance.isFreeAccount && DailyGate.
             MoveToNextTrack();
         }
 
+        uiAnimTimer += Time.deltaTime;
         // --- Beat Bar ---
         if (audioPlayer.isPlaying)
         {
@@ -1576,7 +1578,6 @@ if (DailyGate.Instance != null && DailyGate.Instance.isFreeAccount && DailyGate.
 
         }
 
-        uiAnimTimer += Time.deltaTime;
         if (uiAnimTimer >= uiAnimInterval)
         {
             uiAnimTimer = 0f;

@@ -194,13 +194,13 @@ public class PlayerTests
         Assert.Equal("125", File.ReadAllText(run.File("Drum Song", "BPM", "BPM.txt")));
         run.Do("type Player/BPMInputField 100", "call Player.OnBPMInputChanged");
         Assert.Equal("100", File.ReadAllText(run.File("Drum Song", "BPM", "BPM.txt")));
-        Assert.Equal(2f, p.audioPlayer.clip.length);  // 3 bars at 120 BPM: 1.5 s, rounded up
+        Assert.Equal(3f, p.audioPlayer.clip.length);  // 3 bars at 120 BPM: 1.5 s, rounded up, and the second the end comes early
 
         var lines = run.Do("click Player/playPauseButton", "wait 3");
         double start = Hits(lines, "Player").Single();
-        // sixteenth steps of 0.125 s: bass on steps 0 and 4, snare on 2 and 6, then g2's bass on 8
-        Assert.Equal(new[] { 0, 0.5, 1.0 }, Hits(lines, "bassDrumObject").Take(3).Select(t => Math.Round(t - start, 3)));
-        Assert.Equal(new[] { 0.25, 0.75 }, Hits(lines, "snareDrumObject").Select(t => Math.Round(t - start, 3)));
+        // sixteenth steps of 0.125 s: bass on steps 0 and 4, snare on 2 and 6, then g2's bass on 8 and 9, snare on 10
+        Assert.Equal(new[] { 0, 0.5, 1.0, 1.125 }, Hits(lines, "bassDrumObject").Select(t => Math.Round(t - start, 3)));
+        Assert.Equal(new[] { 0.25, 0.75, 1.25 }, Hits(lines, "snareDrumObject").Select(t => Math.Round(t - start, 3)));
         Assert.Contains(lines, l => l == "Reached the last track. Stopping autoplay.");
         Assert.False(p.audioPlayer.isPlaying);
     }
@@ -215,6 +215,24 @@ public class PlayerTests
         var lines = run.Do("slide Player/progressSlider 1");  // the command then runs 0.1 s of frames
         Assert.InRange(p.audioPlayer.time, 1.05f, 1.15f);
         Assert.InRange(Hits(lines, "bassDrumObject").First() - now, -0.03, 0.03);  // g2 starts at 1 s
+
+        // the drop on a drum song leaves the scene's own seek handler: a song without drums still seeks
+        run.Do("click " + Track + "1", "wait 0.3", "click Player/playPauseButton", "wait 0.2", "slide Player/progressSlider 0.8");
+        Assert.InRange(p.audioPlayer.time, 0.85f, 0.95f);
+    }
+
+    [Fact]
+    public void ADrumTrackShorterThanTheAudioLetsTheSongPlayOnWithTheBeatBarMoving()
+    {
+        using var run = Open(wavDrums: true);
+        var p = run.Find<Player>();
+        run.Do("click " + Track + "0", "wait 0.3", "click Player/playPauseButton", "wait 3");  // the drums end at 1.5 s
+        Assert.True(p.audioPlayer.isPlaying && p.isPlaying);
+        var xs = Enumerable.Range(0, 5).Select(_ => { run.Do("wait 0.1"); return p.beatBarImage.anchoredPosition.x; }).ToList();
+        Assert.True(xs.Distinct().Count() > 1);
+        run.Do("wait 3");
+        Assert.Equal("Wav Song", p.songTitle.text);
+        Assert.True(p.audioPlayer.isPlaying);
     }
 
     [Fact]

@@ -90,6 +90,7 @@ public class SettingsTests
             Assert.True(player.autoNextButton.isOn);
             Assert.True(player.autoPlayButton.isOn);
             Assert.Equal(0.4f, player.masterVolumeSlider.value);
+            Assert.False(player.highlightLyricsToggle.isOn || again.Find<ScrollWithTimeStamps>().highlightCurrentSection);
         }
     }
 
