@@ -68,7 +68,7 @@ public static class Scenes
             var dtp = Get<DrumTimelinePlayer>();
             dtp.drumRows = DrumRows.Select(n => Obj(n, dtp.transform).AddComponent<Drum>()).ToArray();
         });
-        Scene("beats", "StepSequencer LyricsEditorModule ScrollWithTimeStamps ResizeTimeline FileSystemManager Shroud", () =>
+        Scene("beats", "StepSequencer SequenceLibrary LyricsEditorModule ScrollWithTimeStamps ResizeTimeline FileSystemManager Shroud", () =>
         {
             var ss = Get<StepSequencer>(false);
             var top = Obj("topMarkerObject", ss.transform);
@@ -108,7 +108,9 @@ public static class Scenes
             Range(lem.fontSizeSlider, 10, 100, 30);
             Range(Get<ResizeTimeline>().zoomSlider, 0.5f, 3, 1);
             Lyrics(lem.lyricsDisplay, lem.lyricsScrollRect);
-            Range((Slider)Ui(typeof(Slider), "barsField", ss.transform), 1, 8, 1).wholeNumbers = true;
+            ss.barsField = Range((Slider)Ui(typeof(Slider), "barsField", ss.transform), 1, 8, 8);
+            ss.barsField.wholeNumbers = true;
+            ss.barsField.onValueChanged.AddPersistentListener(_ => ss.ChangeBars());
         });
         Scene("BandMode", "BandNetworkManager SelectBandMode", () =>
         {

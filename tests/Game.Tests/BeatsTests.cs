@@ -59,7 +59,10 @@ public class BeatsTests
             "drag " + SS + "hiHatObject/step (1)/Toggle (1) " + SS + "hiHatObject/step (1)/Toggle (2) " + SS + "hiHatObject/step (2)/Toggle (5)");
         var seq = Seq(run);
         Assert.Equal(new[] { true, true, false, false, true }, seq.hiHatDrum.Take(5).Select(t => t.isOn));
-        run.Do("slide " + SS + "barsField 1", "call StepSequencer.ChangeBars");
+        run.Do("click " + SS + "rideCymbalObject/step (3)/Toggle (9)");  // all eight bars play on first open
+        var first = run.Do("call StepSequencer.PlayStop", "wait 1.2", "call StepSequencer.PlayStop");
+        Assert.Equal(1.0, Hits(first, "rideCymbalObject")[0] - Hits(first, "bassDrumObject")[0], 3);
+        run.Do("slide " + SS + "barsField 1");
         Assert.Equal(new[] { 1f, 0f }, seq.bassDrumList.Take(2).Select(g => g.GetComponent<CanvasGroup>().alpha));
 
         run.Do("call StepSequencer/BPMStep.set_value 60", "call StepSequencer.ChangeBPM", "wait 0.3");
@@ -204,11 +207,12 @@ public class BeatsTests
         using var run = Open(null);
         Directory.CreateDirectory(run.File("drums"));
         File.WriteAllText(run.File("drums", "a1.json"), "{\"displayName\":\"Shuffle\",\"bpm\":90,\"bars\":2,\"bassDrum\":[false,true]}");
-        run.Do("add SequenceLibrary", "call SequenceLibrary.RefreshLibrary");
+        run.Do("call SequenceLibrary.RefreshLibrary");
         Assert.Equal("Shuffle (2 bars)", Text(run, "SequenceLibrary/listingHolder/listItem(Clone)/Text (TMP)"));
         run.Do("click SequenceLibrary/listingHolder/listItem(Clone)");
         var seq = Seq(run);
         Assert.Equal(("90", 2f, "Shuffle", true, false), (seq.bpm.text, seq.barsField.value, seq.patternName.text, seq.bassDrum[1].isOn, seq.bassDrum[0].isOn));
+        Assert.Equal(new[] { 1f, 1f, 0f }, seq.bassDrumList.Take(3).Select(g => g.GetComponent<CanvasGroup>().alpha));  // bars 3-8 hidden
     }
 
     [Fact]
