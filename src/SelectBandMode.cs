@@ -74,6 +74,7 @@ public class SelectBandMode : MonoBehaviour
         string ip = GetLocalIPAddress();
 
         hostingPanel.SetActive(true);
+        stopHostButton.gameObject.SetActive(true);
         bandMemberPanel.SetActive(false);
 
         statusText.text = "Band Host Running";

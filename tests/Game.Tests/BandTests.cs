@@ -88,6 +88,10 @@ public class BandTests
         Assert.Equal("Band Host Stopped", mode.statusText.text);
         Assert.False(NetworkServer.active || mode.hostingPanel.activeSelf);
         Assert.True(mode.hostBandButton.interactable && mode.joinBandButton.interactable);
+
+        run.Do("click SelectBandMode/hostBandButton", "click SelectBandMode/hostingPanel/stopHostButton");  // a second time
+        Assert.Equal("Band Host Stopped", mode.statusText.text);
+        Assert.False(NetworkServer.active);
     }
 
     [Fact]
