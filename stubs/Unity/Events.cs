@@ -1,5 +1,6 @@
-// Stand-in for UnityEngine.Events (UnityEvent, UnityEvent<T0>, UnityAction): runtime listeners, and the
-// persistent ones a scene file sets (host/Scenes.cs), which run first and which RemoveAllListeners leaves.
+// Stand-in for UnityEngine.Events (UnityEvent, UnityEvent<T0>, UnityAction): runtime listeners, and on
+// UnityEvent<T0> the persistent ones a scene file sets (host/Scenes.cs), which run first and which
+// RemoveAllListeners leaves.
 using System.Collections.Generic;
 
 namespace UnityEngine.Events
@@ -9,18 +10,14 @@ namespace UnityEngine.Events
 
     public class UnityEvent
     {
-        readonly List<UnityAction> persistent = new List<UnityAction>();
         readonly List<UnityAction> calls = new List<UnityAction>();
 
-        public void AddPersistentListener(UnityAction call) { persistent.Add(call); }
         public void AddListener(UnityAction call) { calls.Add(call); }
         public void RemoveListener(UnityAction call) { calls.Remove(call); }
         public void RemoveAllListeners() { calls.Clear(); }
 
         public void Invoke()
         {
-            foreach (var call in persistent.ToArray())
-                call();
             foreach (var call in calls.ToArray())
                 call();
         }
