@@ -311,10 +311,9 @@ public class AudioImporter : MonoBehaviour
             {
                 Directory.Move(folder, destFolder);
                 Debug.Log($"Moved track folder: {originalFolderName} -> {newFolderName}");
-                // This maps to the sanitized name, not the suffixed folder that
-                // GetUniqueFolderName may return, so playlists can point to an existing folder of
-                // the same name. Failed moves are left out.
-                renamedTracks[originalFolderName] = newFolderName; // map old -> new name
+                // Maps to the folder actually made, with any suffix from GetUniqueFolderName.
+                // Failed moves are left out.
+                renamedTracks[originalFolderName] = Path.GetFileName(destFolder); // map old -> new name
             }
             catch (IOException e)
             {

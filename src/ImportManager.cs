@@ -82,7 +82,7 @@ public class ImportManager : MonoBehaviour
     {
         // Process and rename .mp3 and .wav files ONLY
         foreach (string audioFile in Directory.GetFiles(trackFolder, "*.*")
-                    .Where(f => f.EndsWith(".mp3") || f.EndsWith(".wav"))
+                    .Where(f => f.EndsWith(".mp3", System.StringComparison.OrdinalIgnoreCase) || f.EndsWith(".wav", System.StringComparison.OrdinalIgnoreCase))
                     .ToArray())
         {
             string fileName = Path.GetFileName(audioFile);
@@ -107,7 +107,8 @@ public class ImportManager : MonoBehaviour
     // ✅ Sanitize folder names to remove unwanted characters
     private string SanitizeFolderName(string folderName)
     {
-        return System.Text.RegularExpressions.Regex.Replace(folderName, @"[^a-zA-Z0-9 ]", "").Trim();
+        string sanitized = System.Text.RegularExpressions.Regex.Replace(folderName, @"[^a-zA-Z0-9 ]", "").Trim();
+        return sanitized.Length > 0 ? sanitized : "Track";
     }
 
     // ✅ Sanitize file names to remove unwanted characters

@@ -21,7 +21,7 @@ public class JsonHelper
         Wrapper<T> wrapper = new Wrapper<T>();
         wrapper.array = array;
         string json = UnityEngine.JsonUtility.ToJson(wrapper, prettyPrint);
-        json = json.Replace("{\"array\":", "");
+        json = json.Substring(json.IndexOf(':') + 1);
         json = json.TrimEnd('}');
         return json;
     }

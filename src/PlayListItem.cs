@@ -111,8 +111,8 @@ public class PlayListItem : MonoBehaviour
         if (File.Exists(jsonFilePath))
         {
             string fileContent = File.ReadAllText(jsonFilePath);
-            string oldPlaylistJson = "\"playlist\":\"" + oldName + "\"";
-            string newPlaylistJson = "\"playlist\":\"" + newName + "\""; 
+            string oldPlaylistJson = "\"playlist\":\"" + JsonEscape(oldName) + "\",\"plID\":" + playlistID + ",";
+            string newPlaylistJson = "\"playlist\":\"" + JsonEscape(newName) + "\",\"plID\":" + playlistID + ","; 
             if (fileContent.Contains(oldPlaylistJson))
             {
                 fileContent = fileContent.Replace(oldPlaylistJson, newPlaylistJson); 
@@ -131,6 +131,8 @@ public class PlayListItem : MonoBehaviour
         }
     }
 
+    // A name written into the JSON text by hand: quotes and backslashes are escaped.
+    static string JsonEscape(string s) => s.Replace("\\", "\\\\").Replace("\"", "\\\"");
 
     void DeletePlaylist()
     {
@@ -157,7 +159,7 @@ public class PlayListItem : MonoBehaviour
         {
             if (pl.plID != playlistID)
             {
-                tmp = tmp + ",{\"playlist\":\"" + pl.playlist + "\",\"plID\":" + pl.plID + ",\"time\":\"" + pl.time + "\"}\r";
+                tmp = tmp + ",{\"playlist\":\"" + JsonEscape(pl.playlist) + "\",\"plID\":" + pl.plID + ",\"time\":\"" + pl.time + "\"}\r";
             }
         }
         if (tmp.StartsWith(","))

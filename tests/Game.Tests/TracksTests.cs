@@ -135,7 +135,7 @@ public class TracksTests
         using var run = Library();
         string zip = Zip(("Tracks Go In Here/Alpha/take.wav", "RIFF"), ("Tracks Go In Here/ Padded /lyrics.txt", "pad"),
             ("DO NOT REMOVE - Playlists/playlists.txt", "[{\"playlist\":\"Tour\",\"plID\":3,\"time\":\"0\"}]"),
-            ("DO NOT REMOVE - Playlists/playlist-3.txt", "[{\"Song\":\" Padded \",\"Speed\":1.0}]"));
+            ("DO NOT REMOVE - Playlists/playlist-3.txt", "[{\"Song\":\" Padded \",\"Speed\":1.0},{\"Song\":\"Alpha\",\"Speed\":1.0}]"));
         var lines = run.Do("pick " + zip, "call AudioImporter.StartImportProcess", "wait 1");
         File.Delete(zip);
 
@@ -143,7 +143,7 @@ public class TracksTests
         Assert.True(File.Exists(run.File("Alpha 2", "take.wav")) && File.Exists(run.File("Padded", "lyrics.txt")));
         Assert.Empty(Directory.GetDirectories(run.Data, "import_*"));
         Assert.Contains("{\"playlist\":\"(C) Tour\",\"plID\":5,\"time\":\"0\"}", File.ReadAllText(run.File("Playlists", "playlists.txt")));
-        Assert.Equal("[{\"Song\":\"Padded\",\"Speed\":1.0}]", File.ReadAllText(run.File("Playlists", "playlist-5.txt")));
+        Assert.Equal("[{\"Song\":\"Padded\",\"Speed\":1.0},{\"Song\":\"Alpha 2\",\"Speed\":1.0}]", File.ReadAllText(run.File("Playlists", "playlist-5.txt")));
         Assert.Equal(new[] { "Alpha", "Alpha 2", "Beta", "Padded" }, Tracks().Select(r => r.trackName.text));
         Assert.Contains("(C) Tour", Names<PlayListItem>(p => p.playlistNameTxt));
     }
@@ -165,15 +165,15 @@ public class TracksTests
     public void PlaylistRenameCancelAndDelete()
     {
         using var run = Library();
-        run.Do("click " + List + "0/editButton", "type " + List + "0/playlistNameField Live Set", "click " + List + "0/saveButton",
+        run.Do("click " + List + "0/editButton", "type " + List + "0/playlistNameField Live \"Set\" A\\B", "click " + List + "0/saveButton",
             "click " + List + "1/editButton", "type " + List + "1/playlistNameField Nope", "click " + List + "1/cancelButton");
-        Assert.Equal(new[] { "Live Set", "Road" }, Names<PlayListItem>(p => p.playlistNameTxt));
-        Assert.StartsWith("[{\"playlist\":\"Live Set\",\"plID\":1", File.ReadAllText(run.File("Playlists", "playlists.txt")));
+        Assert.Equal(new[] { "Live \"Set\" A\\B", "Road" }, Names<PlayListItem>(p => p.playlistNameTxt));
+        Assert.StartsWith("[{\"playlist\":\"Live \\\"Set\\\" A\\\\B\",\"plID\":1", File.ReadAllText(run.File("Playlists", "playlists.txt")));
 
-        run.Do("click " + List + "0/deleteButton");
-        Assert.False(File.Exists(run.File("Playlists", "playlist-1.txt")));
-        Assert.Equal("[{\"playlist\":\"Road\",\"plID\":4,\"time\":\"0\"}\r]", File.ReadAllText(run.File("Playlists", "playlists.txt")));
-        Assert.Equal(new[] { "Road" }, Names<PlayListItem>(p => p.playlistNameTxt));
+        run.Do("click " + List + "1/deleteButton");
+        Assert.False(File.Exists(run.File("Playlists", "playlist-4.txt")));
+        Assert.Equal("[{\"playlist\":\"Live \\\"Set\\\" A\\\\B\",\"plID\":1,\"time\":\"0\"}\r]", File.ReadAllText(run.File("Playlists", "playlists.txt")));
+        Assert.Equal(new[] { "Live \"Set\" A\\B" }, Names<PlayListItem>(p => p.playlistNameTxt));
     }
 
     [Fact]
@@ -236,9 +236,11 @@ public class TracksTests
         string src = run.File("drop"), temp = run.File("import_t");
         Directory.CreateDirectory(Path.Combine(src, "My Song!"));
         File.WriteAllText(Path.Combine(src, "My Song!", "take_1 (a).wav"), "RIFF");
+        Directory.CreateDirectory(Path.Combine(src, "!!!"));
         Directory.CreateDirectory(Path.Combine(temp, "My Song"));
         run.Do("add ImportManager", "call ImportManager.ProcessImportedFiles " + src + " " + temp);
         Assert.Empty(Directory.GetDirectories(src));
-        Assert.True(File.Exists(Path.Combine(temp, "My Song 2", "take1 a.wav")));
+        Assert.True(File.Exists(Path.Combine(temp, "My Song 2", "take1 a.wav")) && Directory.Exists(Path.Combine(temp, "Track")));
+        Assert.False(Directory.Exists(temp + " 2"));
     }
 }
