@@ -142,7 +142,8 @@ void LateUpdate()
     
     void UpdateScrollWith()
 {
-    scroller.highlightCurrentSection = autoScrollToggle.isOn;
+    if (scroller != null)
+        scroller.highlightCurrentSection = autoScrollToggle.isOn;
 }
 
 
@@ -267,7 +268,8 @@ void LateUpdate()
                     lyricsDisplay.textComponent.color = Color.black;
                 }
         
-                  scroller.ApplyLyricsTheme(workingSettings.Theme);
+                if (scroller != null)
+                    scroller.ApplyLyricsTheme(workingSettings.Theme);
         
             }
         }

@@ -128,6 +128,16 @@ public class PlayerTests
     }
 
     [Fact]
+    public void ALyricsModuleWithoutAScrollerStartsAndPreviewsTheSettings()
+    {
+        using var run = new HostRun();
+        var lines = run.Do("load tracks", "add LyricsEditorModule", "choose LyricsEditorModule/fontDropdown 1");
+        var text = run.Find<LyricsEditorModule>().lyricsDisplay.textComponent;
+        Assert.DoesNotContain(lines, l => l.Contains("Exception"));
+        Assert.Equal((30f, run.Find<FileSystemManager>().fonts[1]), (text.fontSize, text.font));
+    }
+
+    [Fact]
     public void NextTrackByButtonArrowAndHotkeyThenAutoNextAndAutoPlayToTheLast()
     {
         using var run = Open();
