@@ -320,7 +320,7 @@ void LateUpdate()
         
         if (lyricsDisplay != null)
             lyricsDisplay.interactable = isOn;
-        proEditorToggle.gameObject.SetActive(isOn);
+        if (proEditorToggle != null) proEditorToggle.gameObject.SetActive(isOn);
         
     }
     
