@@ -414,8 +414,8 @@ void LateUpdate()
 
     /// <summary>
     /// Loops for the component's lifetime. It moves content by deltaTime × speed / 10 per frame, so
-    /// the default 120 gives 12 units per second. Position is written only when the scroller asks
-    /// for the old scroll.
+    /// the default 120 gives 12 units per second. Position is written only when there is no scroller
+    /// or it asks for the old scroll.
     /// </summary>
     IEnumerator AutoScroll()
     {
@@ -431,9 +431,9 @@ void LateUpdate()
                 Vector3 pos = lyricsScrollRect.content.localPosition;
 
                 pos.y += Time.deltaTime * (speed / 10f);
-                if (!scroller.wantOldScroll)
+                if (scroller != null && !scroller.wantOldScroll)
                     Debug.Log("we are using the old scroller");
-                if (scroller.wantOldScroll)
+                if (scroller == null || scroller.wantOldScroll)
                 {
                     lyricsScrollRect.content.localPosition = pos;
                     Debug.Log("we are not using the scroll controller");
