@@ -781,6 +781,10 @@ public class ScrollWithTimeStamps : MonoBehaviour
     {
         if (string.IsNullOrEmpty(t)) return 0;
 
+        // A stamp's fraction of a second is dropped, as ConvertTimeToSeconds does.
+        int dot = t.IndexOf('.');
+        if (dot >= 0) t = t.Substring(0, dot);
+
         var parts = t.Split(':');
         // Parts are not checked for digits, so stray characters give garbage values via ToInt.
         if (parts.Length != 2 && parts.Length != 3) return 0;

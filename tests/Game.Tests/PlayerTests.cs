@@ -128,6 +128,17 @@ public class PlayerTests
     }
 
     [Fact]
+    public void JumpingToAStampWithAFractionLandsOnThatStamp()
+    {
+        using var run = Open();
+        File.WriteAllText(run.File("Wav Song", "lyrics.txt"), Stamped.Replace("[00:03]", "[00:03.50]"));
+        var sc = run.Find<ScrollWithTimeStamps>();
+        run.Do("click " + Track + "0", "wait 1.2");
+        run.Do("call ScrollWithTimeStamps.JumpToNearestStamp " + sc.stamps[1].time);
+        Assert.Equal(("00:03.50", 3), (sc.stamps[1].time, sc.currentTime));
+    }
+
+    [Fact]
     public void ALyricsModuleWithoutAScrollerStartsAndPreviewsTheSettings()
     {
         using var run = new HostRun();
