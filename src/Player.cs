@@ -1447,6 +1447,7 @@ if (DailyGate.Instance != null && DailyGate.Instance.isFreeAccount && DailyGate.
             // reach clip.length exactly and the loop would wait for ever.
             if (audioPlayer.time >= audioPlayer.clip.length - 1f)
             {
+                progressBarCoroutine = null;
                 OnTrackEnd();
                 yield break;
             }
