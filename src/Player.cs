@@ -1100,8 +1100,6 @@ if (DailyGate.Instance != null && DailyGate.Instance.isFreeAccount && DailyGate.
         // Load current scrollSpeed value
         float scrollSpeedValue = Mathf.Clamp(float.Parse(scrollSpeedValueText.text) + 1f, 10f, 600f);  // Increase speed per second
 
-        scrollSpeedValue = scrollSpeedValue + 1f;
-
         // This writes at once rather than through canSave, and the file must already exist under
         // songTitle.text.
         using (StreamWriter writer = new StreamWriter(path, false))  // false = overwrite
@@ -1124,8 +1122,6 @@ if (DailyGate.Instance != null && DailyGate.Instance.isFreeAccount && DailyGate.
 
         // Load current scrollSpeed value
         float scrollSpeedValue = Mathf.Clamp(float.Parse(scrollSpeedValueText.text) - 1f, 10f, 600f);  // Decrease speed per second
-
-        scrollSpeedValue = scrollSpeedValue - 1f;
 
         using (StreamWriter writer = new StreamWriter(path, false))  // false = overwrite
         {

@@ -179,7 +179,7 @@ public class PlayerTests
         using var run = Open();
         var p = run.Find<Player>();
         run.Do("click " + Track + "1", "wait 0.3", "click Player/scrollSpeedIncreaseButton");
-        Assert.Equal("[{\"Speed\":122,\"DoubleSpace\":\"True\",\"trackVolume\":1}]", File.ReadAllText(run.File("Mp3 Song", "SD", "SongDetails.txt")));
+        Assert.Equal("[{\"Speed\":121,\"DoubleSpace\":\"True\",\"trackVolume\":1}]", File.ReadAllText(run.File("Mp3 Song", "SD", "SongDetails.txt")));
         run.Do("click Player/scrollSpeedDecreaseButton", "toggle Player/doubleSpacingToggle off",
             "slide Player/trackVolumeSlider 0.5", "slide Player/masterVolumeSlider 0.7", "wait 2.1");
         Assert.Equal("[{\"Speed\":120,\"DoubleSpace\":\"False\",\"trackVolume\":0.5}]", File.ReadAllText(run.File("Mp3 Song", "SD", "SongDetails.txt")));
