@@ -367,15 +367,8 @@ public class Player : MonoBehaviour
         autoPlayCounterText.text = introCounter.ToString();
         highlightLyricsToggle.isOn = settings.autoScroll;
         masterVolumeSlider.value = settings.masterVolume;
-        if (settings.autoNext)
-        {
-            autoNextButton.isOn = true;
-        }
-
-        if (settings.autoPlay)
-        {
-            autoPlayButton.isOn = true;
-        }
+        autoNextButton.isOn = settings.autoNext;
+        autoPlayButton.isOn = settings.autoPlay;
 
         lyricsDisplay.textComponent.font = fileSystemManager.fonts[settings.FontIndex];
         lyricsDisplay.textComponent.fontSize = settings.FontSize;
