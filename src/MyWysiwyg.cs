@@ -36,8 +36,8 @@ public class MyWysiwyg : MonoBehaviour
         // with focus 3 wraps characters 3 to 6.
         if (inputField.selectionAnchorPosition != inputField.selectionFocusPosition)
         {
-            int start = Mathf.Min(inputField.selectionAnchorPosition, inputField.selectionFocusPosition);
-            int end = Mathf.Max(inputField.selectionAnchorPosition, inputField.selectionFocusPosition);
+            int start = Mathf.Min(inputField.selectionStringAnchorPosition, inputField.selectionStringFocusPosition);
+            int end = Mathf.Max(inputField.selectionStringAnchorPosition, inputField.selectionStringFocusPosition);
             string selectedText = inputField.text.Substring(start, end - start);
             string replacement = openTag + selectedText + closeTag;
 
