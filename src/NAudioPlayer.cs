@@ -13,9 +13,9 @@ public static class NAudioPlayer
         // Load the data into a stream
         MemoryStream mp3Stream = new MemoryStream(data);
         // Convert the data in the stream to WAV format
-        Mp3FileReader mp3Audio = new Mp3FileReader(mp3Stream);
+        using Mp3FileReader mp3Audio = new Mp3FileReader(mp3Stream);
         // Converts the MP3 frames to PCM so they can be written as WAV data.
-        WaveStream waveStream = WaveFormatConversionStream.CreatePcmStream(mp3Audio);
+        using WaveStream waveStream = WaveFormatConversionStream.CreatePcmStream(mp3Audio);
         // Convert to WAV data
         WAV wav = new WAV(AudioMemStream(waveStream).ToArray());
 
