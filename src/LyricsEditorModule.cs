@@ -142,7 +142,8 @@ void LateUpdate()
     
     void UpdateScrollWith()
 {
-    scroller.highlightCurrentSection = autoScrollToggle.isOn;
+    if (scroller != null)
+        scroller.highlightCurrentSection = autoScrollToggle.isOn;
 }
 
 
@@ -267,7 +268,8 @@ void LateUpdate()
                     lyricsDisplay.textComponent.color = Color.black;
                 }
         
-                  scroller.ApplyLyricsTheme(workingSettings.Theme);
+                if (scroller != null)
+                    scroller.ApplyLyricsTheme(workingSettings.Theme);
         
             }
         }
@@ -318,7 +320,7 @@ void LateUpdate()
         
         if (lyricsDisplay != null)
             lyricsDisplay.interactable = isOn;
-        proEditorToggle.gameObject.SetActive(isOn);
+        if (proEditorToggle != null) proEditorToggle.gameObject.SetActive(isOn);
         
     }
     
@@ -412,8 +414,8 @@ void LateUpdate()
 
     /// <summary>
     /// Loops for the component's lifetime. It moves content by deltaTime × speed / 10 per frame, so
-    /// the default 120 gives 12 units per second. Position is written only when the scroller asks
-    /// for the old scroll.
+    /// the default 120 gives 12 units per second. Position is written only when there is no scroller
+    /// or it asks for the old scroll.
     /// </summary>
     IEnumerator AutoScroll()
     {
@@ -429,9 +431,9 @@ void LateUpdate()
                 Vector3 pos = lyricsScrollRect.content.localPosition;
 
                 pos.y += Time.deltaTime * (speed / 10f);
-                if (!scroller.wantOldScroll)
+                if (scroller != null && !scroller.wantOldScroll)
                     Debug.Log("we are using the old scroller");
-                if (scroller.wantOldScroll)
+                if (scroller == null || scroller.wantOldScroll)
                 {
                     lyricsScrollRect.content.localPosition = pos;
                     Debug.Log("we are not using the scroll controller");

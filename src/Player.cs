@@ -367,15 +367,8 @@ public class Player : MonoBehaviour
         autoPlayCounterText.text = introCounter.ToString();
         highlightLyricsToggle.isOn = settings.autoScroll;
         masterVolumeSlider.value = settings.masterVolume;
-        if (settings.autoNext)
-        {
-            autoNextButton.isOn = true;
-        }
-
-        if (settings.autoPlay)
-        {
-            autoPlayButton.isOn = true;
-        }
+        autoNextButton.isOn = settings.autoNext;
+        autoPlayButton.isOn = settings.autoPlay;
 
         lyricsDisplay.textComponent.font = fileSystemManager.fonts[settings.FontIndex];
         lyricsDisplay.textComponent.fontSize = settings.FontSize;
@@ -1100,8 +1093,6 @@ if (DailyGate.Instance != null && DailyGate.Instance.isFreeAccount && DailyGate.
         // Load current scrollSpeed value
         float scrollSpeedValue = Mathf.Clamp(float.Parse(scrollSpeedValueText.text) + 1f, 10f, 600f);  // Increase speed per second
 
-        scrollSpeedValue = scrollSpeedValue + 1f;
-
         // This writes at once rather than through canSave, and the file must already exist under
         // songTitle.text.
         using (StreamWriter writer = new StreamWriter(path, false))  // false = overwrite
@@ -1124,8 +1115,6 @@ if (DailyGate.Instance != null && DailyGate.Instance.isFreeAccount && DailyGate.
 
         // Load current scrollSpeed value
         float scrollSpeedValue = Mathf.Clamp(float.Parse(scrollSpeedValueText.text) - 1f, 10f, 600f);  // Decrease speed per second
-
-        scrollSpeedValue = scrollSpeedValue - 1f;
 
         using (StreamWriter writer = new StreamWriter(path, false))  // false = overwrite
         {
@@ -1447,6 +1436,7 @@ if (DailyGate.Instance != null && DailyGate.Instance.isFreeAccount && DailyGate.
             // reach clip.length exactly and the loop would wait for ever.
             if (audioPlayer.time >= audioPlayer.clip.length - 1f)
             {
+                progressBarCoroutine = null;
                 OnTrackEnd();
                 yield break;
             }

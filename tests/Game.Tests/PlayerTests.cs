@@ -128,6 +128,27 @@ public class PlayerTests
     }
 
     [Fact]
+    public void JumpingToAStampWithAFractionLandsOnThatStamp()
+    {
+        using var run = Open();
+        File.WriteAllText(run.File("Wav Song", "lyrics.txt"), Stamped.Replace("[00:03]", "[00:03.50]"));
+        var sc = run.Find<ScrollWithTimeStamps>();
+        run.Do("click " + Track + "0", "wait 1.2");
+        run.Do("call ScrollWithTimeStamps.JumpToNearestStamp " + sc.stamps[1].time);
+        Assert.Equal(("00:03.50", 3), (sc.stamps[1].time, sc.currentTime));
+    }
+
+    [Fact]
+    public void ALyricsModuleWithoutAScrollerStartsAndPreviewsTheSettings()
+    {
+        using var run = new HostRun();
+        var lines = run.Do("load tracks", "add LyricsEditorModule", "choose LyricsEditorModule/fontDropdown 1");
+        var text = run.Find<LyricsEditorModule>().lyricsDisplay.textComponent;
+        Assert.DoesNotContain(lines, l => l.Contains("Exception"));
+        Assert.Equal((30f, run.Find<FileSystemManager>().fonts[1]), (text.fontSize, text.font));
+    }
+
+    [Fact]
     public void NextTrackByButtonArrowAndHotkeyThenAutoNextAndAutoPlayToTheLast()
     {
         using var run = Open();
@@ -158,7 +179,7 @@ public class PlayerTests
         using var run = Open();
         var p = run.Find<Player>();
         run.Do("click " + Track + "1", "wait 0.3", "click Player/scrollSpeedIncreaseButton");
-        Assert.Equal("[{\"Speed\":122,\"DoubleSpace\":\"True\",\"trackVolume\":1}]", File.ReadAllText(run.File("Mp3 Song", "SD", "SongDetails.txt")));
+        Assert.Equal("[{\"Speed\":121,\"DoubleSpace\":\"True\",\"trackVolume\":1}]", File.ReadAllText(run.File("Mp3 Song", "SD", "SongDetails.txt")));
         run.Do("click Player/scrollSpeedDecreaseButton", "toggle Player/doubleSpacingToggle off",
             "slide Player/trackVolumeSlider 0.5", "slide Player/masterVolumeSlider 0.7", "wait 2.1");
         Assert.Equal("[{\"Speed\":120,\"DoubleSpace\":\"False\",\"trackVolume\":0.5}]", File.ReadAllText(run.File("Mp3 Song", "SD", "SongDetails.txt")));
