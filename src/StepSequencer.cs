@@ -1662,6 +1662,8 @@ public class StepSequencer : MonoBehaviour
         }
         ClearGlow();
         ResetTopMarkers();
+        playPause.GetComponent<Image>().color = Color.yellowGreen;
+        playPause.GetComponentInChildren<TextMeshProUGUI>().text = "PLAY";
     }
 
     #endregion
