@@ -2002,8 +2002,6 @@ public class StepSequencer : MonoBehaviour
 
         Debug.Log("doing " + isSongPlaying);
 
-        playPause.GetComponent<Image>().color = Color.red;
-        playPause.GetComponentInChildren<TextMeshProUGUI>().text = "PAUSE";
        
         
         songPlaylist.Clear();
@@ -2041,6 +2039,8 @@ public class StepSequencer : MonoBehaviour
             return;
         }
 
+        playPause.GetComponent<Image>().color = Color.red;
+        playPause.GetComponentInChildren<TextMeshProUGUI>().text = "PAUSE";
         isPaused = false;
         isSongPlaying = true;
         isPlaying = true;
