@@ -986,9 +986,10 @@ public class StepSequencer : MonoBehaviour
 
         stepInterval = 60d / SafeParseBpm(this.bpm != null ? this.bpm.text : "", 120) / 4d;
 
-        StartCoroutine(LoadLibraryToLeftMenu());
+        libraryLoadRoutine = StartCoroutine(LoadLibraryToLeftMenu());
     }
 
+    private Coroutine libraryLoadRoutine;
     public System.Collections.IEnumerator LoadLibraryToLeftMenu()
     {
         
@@ -2349,7 +2350,9 @@ public class StepSequencer : MonoBehaviour
 
         File.WriteAllText(path, JsonUtility.ToJson(data, true));
         Debug.Log((isEditing ? "Updated" : "Saved new") + " pattern '" + data.displayName + "' -> " + path);
-        StartCoroutine(LoadLibraryToLeftMenu());
+        if (libraryLoadRoutine != null)
+            StopCoroutine(libraryLoadRoutine);
+        libraryLoadRoutine = StartCoroutine(LoadLibraryToLeftMenu());
     }
 
     public void DuplicatePattern()
@@ -2420,7 +2423,9 @@ public class StepSequencer : MonoBehaviour
 
         if (this.patternName != null)
             this.patternName.text = data.displayName; 
-        StartCoroutine(LoadLibraryToLeftMenu());
+        if (libraryLoadRoutine != null)
+            StopCoroutine(libraryLoadRoutine);
+        libraryLoadRoutine = StartCoroutine(LoadLibraryToLeftMenu());
     }
 
     private static int ExtractNum(string s)
