@@ -15,6 +15,7 @@ public class SequenceLibrary : MonoBehaviour
     public Dictionary<string, SequenceData> dict = new Dictionary<string, SequenceData>();
     public List<string> order = new List<string>();
     public StepSequencer stepSequencer;
+    private Coroutine loadRoutine;
 
     private void Awake()
     {
@@ -24,9 +25,10 @@ public class SequenceLibrary : MonoBehaviour
 
     public void RefreshLibrary()
     {
-        // Each call starts a new coroutine, so overlapping refreshes can interleave their list
-        // rebuilds.
-        StartCoroutine(LoadLibraryOneByOne());
+        // A refresh stops the one still loading, so only one rebuilds the list.
+        if (loadRoutine != null)
+            StopCoroutine(loadRoutine);
+        loadRoutine = StartCoroutine(LoadLibraryOneByOne());
     }
 
     private IEnumerator LoadLibraryOneByOne()
