@@ -142,6 +142,10 @@ public class SelectBandMode : MonoBehaviour
 
         NetworkManager.singleton.StartClient();
 
+        // A retry stops the earlier attempt's timeout, so it cannot stop this client.
+        if (connectTimeoutCoroutine != null)
+            StopCoroutine(connectTimeoutCoroutine);
+
         connectTimeoutCoroutine =
             StartCoroutine(ConnectionTimeout());
 
