@@ -7,6 +7,7 @@ public class MouseOverButton : MonoBehaviour, IPointerEnterHandler, IPointerExit
     public bool isButton = true;
 
     private static int hoverCount;
+    private bool hovered;
 
     void Start()
     {
@@ -17,6 +18,7 @@ public class MouseOverButton : MonoBehaviour, IPointerEnterHandler, IPointerExit
     {
         if (!isButton) return;
 
+        hovered = true;
         hoverCount++;
         Cursor.SetCursor(cursor, Vector2.zero, CursorMode.Auto);
     }
@@ -25,6 +27,7 @@ public class MouseOverButton : MonoBehaviour, IPointerEnterHandler, IPointerExit
     {
         if (!isButton) return;
 
+        hovered = false;
         hoverCount = Mathf.Max(0, hoverCount - 1);
 
         if (hoverCount == 0)
@@ -35,6 +38,9 @@ public class MouseOverButton : MonoBehaviour, IPointerEnterHandler, IPointerExit
 
     private void OnDisable()
     {
+        if (!hovered) return;
+
+        hovered = false;
         hoverCount = Mathf.Max(0, hoverCount - 1);
 
         if (hoverCount == 0)
