@@ -245,6 +245,7 @@ public class UsageTracker : MonoBehaviour
         flushing = true;
 
         StringBuilder sb = new StringBuilder();
+        List<string> unreadFiles = new List<string>();
 
         foreach (var path in files)
         {
@@ -260,6 +261,7 @@ public class UsageTracker : MonoBehaviour
             }
             catch
             {
+                unreadFiles.Add(path);
             }
         }
 
@@ -282,6 +284,9 @@ public class UsageTracker : MonoBehaviour
         {
             foreach (var path in files)
             {
+                if (unreadFiles.Contains(path))
+                    continue;
+
                 try
                 {
                     File.Delete(path);
