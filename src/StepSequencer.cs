@@ -986,9 +986,10 @@ public class StepSequencer : MonoBehaviour
 
         stepInterval = 60d / SafeParseBpm(this.bpm != null ? this.bpm.text : "", 120) / 4d;
 
-        StartCoroutine(LoadLibraryToLeftMenu());
+        libraryLoadRoutine = StartCoroutine(LoadLibraryToLeftMenu());
     }
 
+    private Coroutine libraryLoadRoutine;
     public System.Collections.IEnumerator LoadLibraryToLeftMenu()
     {
         
@@ -1662,6 +1663,8 @@ public class StepSequencer : MonoBehaviour
         }
         ClearGlow();
         ResetTopMarkers();
+        playPause.GetComponent<Image>().color = Color.yellowGreen;
+        playPause.GetComponentInChildren<TextMeshProUGUI>().text = "PLAY";
     }
 
     #endregion
@@ -2000,8 +2003,6 @@ public class StepSequencer : MonoBehaviour
 
         Debug.Log("doing " + isSongPlaying);
 
-        playPause.GetComponent<Image>().color = Color.red;
-        playPause.GetComponentInChildren<TextMeshProUGUI>().text = "PAUSE";
        
         
         songPlaylist.Clear();
@@ -2039,6 +2040,8 @@ public class StepSequencer : MonoBehaviour
             return;
         }
 
+        playPause.GetComponent<Image>().color = Color.red;
+        playPause.GetComponentInChildren<TextMeshProUGUI>().text = "PAUSE";
         isPaused = false;
         isSongPlaying = true;
         isPlaying = true;
@@ -2347,7 +2350,9 @@ public class StepSequencer : MonoBehaviour
 
         File.WriteAllText(path, JsonUtility.ToJson(data, true));
         Debug.Log((isEditing ? "Updated" : "Saved new") + " pattern '" + data.displayName + "' -> " + path);
-        StartCoroutine(LoadLibraryToLeftMenu());
+        if (libraryLoadRoutine != null)
+            StopCoroutine(libraryLoadRoutine);
+        libraryLoadRoutine = StartCoroutine(LoadLibraryToLeftMenu());
     }
 
     public void DuplicatePattern()
@@ -2418,7 +2423,9 @@ public class StepSequencer : MonoBehaviour
 
         if (this.patternName != null)
             this.patternName.text = data.displayName; 
-        StartCoroutine(LoadLibraryToLeftMenu());
+        if (libraryLoadRoutine != null)
+            StopCoroutine(libraryLoadRoutine);
+        libraryLoadRoutine = StartCoroutine(LoadLibraryToLeftMenu());
     }
 
     private static int ExtractNum(string s)
