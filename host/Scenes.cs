@@ -41,7 +41,7 @@ public static class Scenes
             SettingsControls(sl.fontDropdown, sl.fontSizeSlider, sl.colorDropdown, sl.introCounterInput,
                 sl.UpdateFont, sl.UpdateFontTextSize, sl.ChangeBackgroundColour, () => { });
         });
-        Scene("tracks", "FileSystemManager PlaylistManager AudioExporter AudioImporter LyricsEditor,MyWysiwyg LyricsFinder PresentIist", () =>
+        Scene("tracks", "FileSystemManager PlaylistManager AudioExporter AudioImporter LyricsEditor,MyWysiwyg LyricsFinder PresentList", () =>
         {
             var pm = Get<PlaylistManager>(false);
             pm.trackPrefab = (GameObject)Engine.Prefabs["trackRow"];
@@ -49,7 +49,7 @@ public static class Scenes
             var ed = Get<LyricsEditor>();
             Get<MyWysiwyg>(false).inputField = Get<LyricsFinder>(false).actualLyricsField = ed.lyricsInputField;
             ed.gameObject.SetActive(false);
-            Get<PresentIist>().gameObject.SetActive(false);
+            Get<PresentList>().gameObject.SetActive(false);
         });
         Scene("player", "Player,AudioSource FileSystemManager ScrollWithTimeStamps DrumTimelinePlayer Shroud", () =>
         {

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 public class PlayListTrack : MonoBehaviour
 {
     public string songName;
-    public PresentIist presentList;
+    public PresentList presentList;
     public TextMeshProUGUI showListtxt;
 
     private List<string> inList = new List<string>();
@@ -35,7 +35,7 @@ public class PlayListTrack : MonoBehaviour
     void Start()
     {
         songName = GetComponentInChildren<TextMeshProUGUI>().text;
-        presentList = UnityEngine.Object.FindObjectOfType<PresentIist>(true);
+        presentList = UnityEngine.Object.FindObjectOfType<PresentList>(true);
     }
 
     public void getList()

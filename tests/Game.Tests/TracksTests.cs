@@ -194,11 +194,11 @@ public class TracksTests
     public void InWhichPlaylistsListsThemOrSaysNone()
     {
         using var run = Library();
-        var popup = run.Find<PresentIist>();
+        var popup = run.Find<PresentList>();
         run.Do("call " + Row + "0.getList");
         Assert.True(popup.gameObject.activeSelf);
         Assert.Equal("<b>Alpha:</b> \n• Gig \n• Road \n", popup.listText.text);
-        run.Do("call PresentIist.ClosePanel", "call " + Row + "1.getList");
+        run.Do("call PresentList.ClosePanel", "call " + Row + "1.getList");
         Assert.Equal("Beta\n is not in any list", popup.listText.text);
     }
 

@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 
-public class PresentIist : MonoBehaviour
+public class PresentList : MonoBehaviour
 {
     public TextMeshProUGUI listText;
 
