@@ -612,25 +612,25 @@ public class StepSequencer : MonoBehaviour
         }
 
         // Load timeline + bpm
-        TrackDrumsData t = null;
+        TrackDrumsData timeline = null;
 
         try
         {
-            t = JsonUtility.FromJson<TrackDrumsData>(File.ReadAllText(trackDrumsPath));
+            timeline = JsonUtility.FromJson<TrackDrumsData>(File.ReadAllText(trackDrumsPath));
         }
         catch
         {
             // If corrupted JSON, reset it
-            t = new TrackDrumsData();
-            File.WriteAllText(trackDrumsPath, JsonUtility.ToJson(t, prettyPrint: true));
+            timeline = new TrackDrumsData();
+            File.WriteAllText(trackDrumsPath, JsonUtility.ToJson(timeline, prettyPrint: true));
         }
 
-        if (t == null) t = new TrackDrumsData();
+        if (timeline == null) timeline = new TrackDrumsData();
 
-        songBpm = (t.bpm > 0) ? t.bpm : 120;
+        songBpm = (timeline.bpm > 0) ? timeline.bpm : 120;
 
         timelineGrooves.Clear();
-        if (t.grooves != null) timelineGrooves.AddRange(t.grooves);
+        if (timeline.grooves != null) timelineGrooves.AddRange(timeline.grooves);
 
         // UI
         if (bpm != null) bpm.text = songBpm.ToString();
@@ -754,8 +754,7 @@ public class StepSequencer : MonoBehaviour
             ui.grooveNumber.text = FormatTimeStamp(seconds);
         }
 
-        int total = GetDurationFromLane();
-        SetDurationText(total);
+        SetDurationText(GetDurationFromLane());
     }
     private void BuildStepLists()
     {
@@ -1297,37 +1296,35 @@ public class StepSequencer : MonoBehaviour
 
         string path = Path.Combine(folder, "trackDrums.json");
 
-        TrackDrumsData t;
+        TrackDrumsData timeline;
 
         // Load existing timeline JSON if it exists
         if (File.Exists(path))
         {
             try
             {
-                t = JsonUtility.FromJson<TrackDrumsData>(File.ReadAllText(path));
-                if (t == null) t = new TrackDrumsData();
+                timeline = JsonUtility.FromJson<TrackDrumsData>(File.ReadAllText(path));
+                if (timeline == null) timeline = new TrackDrumsData();
             }
             catch
             {
                 // Corrupted timeline file — recover safely
-                t = new TrackDrumsData();
+                timeline = new TrackDrumsData();
             }
         }
         else
         {
             // No timeline exists yet
-            t = new TrackDrumsData();
+            timeline = new TrackDrumsData();
         }
 
         // Update BPM only (do NOT touch grooves unless explicitly editing timeline)
-        t.bpm = bpm;
+        timeline.bpm = bpm;
 
-        File.WriteAllText(path, JsonUtility.ToJson(t, true));
+        File.WriteAllText(path, JsonUtility.ToJson(timeline, true));
         Debug.Log("Saved track BPM: " + bpm + " -> " + path);
 
-        int total = GetDurationFromLane();
-
-        SetDurationText(total);
+        SetDurationText(GetDurationFromLane());
 
     }
     #endregion
@@ -1337,7 +1334,6 @@ public class StepSequencer : MonoBehaviour
     public void ChangeBars()
     {
         int bars = Mathf.Clamp(Mathf.RoundToInt(barsField.value), 1, 8);
-        int visibleSteps = Mathf.Clamp(Mathf.RoundToInt(barsField.value), 1, 8);
 
 
         for (int i = 0; i < topMarkersList.Count; i++)
@@ -1360,7 +1356,7 @@ public class StepSequencer : MonoBehaviour
 
         // bars × 4 steps, capped at the grid length. The scheduled index is pulled back inside it,
         // so the next looped step is never past the new end.
-        int totalSteps = Mathf.Clamp(visibleSteps * 4, 1, bassDrum != null ? bassDrum.Length : 1);
+        int totalSteps = Mathf.Clamp(bars * STEPS_PER_BAR, 1, bassDrum != null ? bassDrum.Length : 1);
         scheduledStepIndex = Mathf.Clamp(scheduledStepIndex, -1, totalSteps - 1);
     }
     #endregion
@@ -2161,8 +2157,7 @@ public class StepSequencer : MonoBehaviour
         currentPatternSteps = bars * STEPS_PER_BAR;
 
         // ---- SYNC BPM WITH GROOVE ----
-        int bpm = SafeParseBpm(this.bpm != null ? this.bpm.text : "", 120);
-        stepInterval = 60d / bpm / 4d;
+        stepInterval = 60d / SafeParseBpm(this.bpm != null ? this.bpm.text : "", 120) / 4d;
         // End time is based on timelineStart. Callers therefore set timelineStart before switching
         // patterns, as the groove-advance code does.
         currentPatternEndDsp = timelineStart + (currentPatternSteps * stepInterval);
@@ -2186,8 +2181,7 @@ public class StepSequencer : MonoBehaviour
 
         // The active length is capped at the number of toggle columns. Example: 8 bars × 4 = 32,
         // but a 16-column grid plays 16.
-        int active = Mathf.Clamp(bars * 4, 1, n);
-        return active;
+        return Mathf.Clamp(bars * STEPS_PER_BAR, 1, n);
     }
 
     bool HitFromPattern(bool[] arr, int i)
