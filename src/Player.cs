@@ -653,8 +653,8 @@ public class Player : MonoBehaviour
                 // time adds to the old list.
                 trackButtons.Add(trackButton);
 
-                string PSongFolder = Path.Combine(Application.persistentDataPath, track.Song, "SD", "SongDetails.txt");
-                if (!File.Exists(PSongFolder))
+                string songDetailsPath = Path.Combine(Application.persistentDataPath, track.Song, "SD", "SongDetails.txt");
+                if (!File.Exists(songDetailsPath))
                 {
                     // Create the SD folder and write the default JSON content
                     Directory.CreateDirectory(Path.Combine(Application.persistentDataPath, track.Song, "SD"));
@@ -662,7 +662,7 @@ public class Player : MonoBehaviour
                     // The default written here is the shape that the save paths below also write.
                     string defaultJsonContent = @"[{""Speed"":120,""DoubleSpace"":""True"",""trackVolume"":1}]";
 
-                    File.WriteAllText(PSongFolder, defaultJsonContent);
+                    File.WriteAllText(songDetailsPath, defaultJsonContent);
 
                     Debug.Log("Created default SongDetails for: " + track.Song);
                 }
@@ -1363,10 +1363,9 @@ if (DailyGate.Instance != null && DailyGate.Instance.isFreeAccount && DailyGate.
             // If no scroller OR scroller allowing old path to do the work
             if (scroller == null || scroller.wantOldScroll)
             {
-                float increasePerSecond = scrollSpeed;
                 // Speed is divided by 10 per second, so a speed of 120 moves the content 12 units
                 // per second.
-                float scrollAmount = Time.deltaTime * (increasePerSecond / 10f);
+                float scrollAmount = Time.deltaTime * (scrollSpeed / 10f);
 
                 Vector2 scrollPos = lyricsScrollRect.content.anchoredPosition;
                 scrollPos.y += scrollAmount;
@@ -1468,8 +1467,7 @@ if (DailyGate.Instance != null && DailyGate.Instance.isFreeAccount && DailyGate.
             if (audioPlayer == null || audioPlayer.clip == null) continue;
 
             // Always derive current time from actual audio playback
-            int secNow = Mathf.FloorToInt(audioPlayer.time);
-            SetCurrentTimeText(secNow); // keep label in sync with real time
+            SetCurrentTimeText(Mathf.FloorToInt(audioPlayer.time)); // keep label in sync with real time
         }
     }
 
@@ -1700,33 +1698,33 @@ if (DailyGate.Instance != null && DailyGate.Instance.isFreeAccount && DailyGate.
         if (!Directory.Exists(drumsFolder))
             Directory.CreateDirectory(drumsFolder);
 
-        string drums = Path.Combine(drumsFolder, "trackDrums.json");
+        string trackDrumsPath = Path.Combine(drumsFolder, "trackDrums.json");
 
         // If missing, create a default
-        if (!File.Exists(drums))
+        if (!File.Exists(trackDrumsPath))
         {
             var data = new TrackDrumsData();
-            File.WriteAllText(drums, JsonUtility.ToJson(data, true));
+            File.WriteAllText(trackDrumsPath, JsonUtility.ToJson(data, true));
             return data;
         }
 
         try
         {
-            string json = File.ReadAllText(drums);
-            var dd = JsonUtility.FromJson<TrackDrumsData>(json);
-            if (dd == null) dd = new TrackDrumsData();
-            Debug.Log(dd.bpm);
+            string json = File.ReadAllText(trackDrumsPath);
+            var data = JsonUtility.FromJson<TrackDrumsData>(json);
+            if (data == null) data = new TrackDrumsData();
+            Debug.Log(data.bpm);
             // A BPM of zero or less becomes 120, so later divisions by BPM are safe.
-            if (dd.bpm <= 0) dd.bpm = 120; // guard
-            if (dd.grooves == null) dd.grooves = new List<string>();
+            if (data.bpm <= 0) data.bpm = 120; // guard
+            if (data.grooves == null) data.grooves = new List<string>();
             
-            return dd;
+            return data;
         }
         catch
         {
             // Corrupt file? write a fresh one
             var data = new TrackDrumsData();
-            File.WriteAllText(drums, JsonUtility.ToJson(data, true));
+            File.WriteAllText(trackDrumsPath, JsonUtility.ToJson(data, true));
             return data;
         }
     }
