@@ -434,7 +434,7 @@ public class ScrollWithTimeStamps : MonoBehaviour
             return stampYs[0];
 
         // First stamp starts led earlier: base time becomes (stamps[0].seconds - leadSeconds)
-        float now = (float)nowSeconds;
+        float now = nowSeconds;
 
         // Before first (led) stamp: hold first position
         float firstBase = stamps[0].seconds - leadSeconds;
