@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// The free account's daily hour (issue 5): the lock in "player" and "beats", and across restarts.
+// The free account's daily hour: the lock in "player" and "beats", and across restarts.
 public class DailyGateTests
 {
     static void Song(string data, string name, int seconds)
